@@ -166,7 +166,7 @@ namespace SolreVik
                     try
                     {
                         var after = trimmer.Match(urlacls, idx);
-                        string acl = after.Value.Split(':')[1].Trim().ToLower();
+                        string acl = urlacls.Substring(idx, after.Index - idx).Split(':')[1].Trim().ToLower();
                         // The user is accepted with or without a leading backslash; if no
                         // reservation matches, the flag stays unchanged.
                         if ((acl != everyone) && (acl != "\\"+everyone))
@@ -188,7 +188,7 @@ namespace SolreVik
                     try
                     {
                         var after = trimmer.Match(urlacls, idx);
-                        string acl = after.Value.Split(':')[1].Trim().ToLower();
+                        string acl = urlacls.Substring(idx, after.Index - idx).Split(':')[1].Trim().ToLower();
                         if ((acl != everyone) && (acl != "\\"+everyone))
                         {
                             NeedFirewallLegacy = true;
@@ -239,8 +239,7 @@ namespace SolreVik
                 int filesize = (int)stream.Length;
                 byte[] filebytes = new byte[filesize];
                 filesize = stream.Read(filebytes, 0, filesize);
-                certificate = new X509Certificate2();
-                certificate.Import(filebytes);
+                certificate = new X509Certificate2(filebytes);
             }
 
             string matchstr = ": 0.0.0.0:"+apiPort.ToString()+"\r\n";
