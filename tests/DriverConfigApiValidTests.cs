@@ -39,15 +39,14 @@ public class DriverConfigApiValidTests : IDisposable
     private static string Check(string config)
     {
         DriverConfigApiValid.ForceReload();
-        var row = DriverConfigXml.LoadConnectionsXml().AddDbOrderManagerRow((int)HardwareConnectionTypes.UvvApi, "", config, "", 0, 0, 0, 2);
-        return DriverConfigApiValid.IsApiFirewallOk(row);
+        return DriverConfigApiValid.IsApiFirewallOk(DriverConfigXmlTests.Connection(HardwareConnectionTypes.UvvApi, "", config));
     }
 
     [Fact]
     public void ApiSetupIsAccepted()
     {
         Assert.Null(Check(Config));
-        var row = DriverConfigXml.LoadConnectionsXml().AddDbOrderManagerRow((int)HardwareConnectionTypes.UvvApi, "", Config, "", 0, 0, 0, 2);
+        var row = DriverConfigXmlTests.Connection(HardwareConnectionTypes.UvvApi, "", Config);
         Assert.Equal(DriverConfigXmlTests.Translation("DriverNeedsSoftwareModul"), DriverConfigXml.IsHardwareConnectionValid(row, 0));
     }
 

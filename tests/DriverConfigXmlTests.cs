@@ -140,7 +140,7 @@ public class DriverConfigXmlTests : IDisposable
         return (string)translation.GetProperty(name, BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
     }
 
-    private static DataSetDriverConfig.DbOrderManagerRow Connection(HardwareConnectionTypes type, string address, string config, string returnAddress = "")
+    internal static DataSetDriverConfig.DbOrderManagerRow Connection(HardwareConnectionTypes type, string address, string config, string returnAddress = "")
     {
         return DriverConfigXml.LoadConnectionsXml().AddDbOrderManagerRow((int)type, address, config, returnAddress, 0, 0, 0, 2);
     }
