@@ -152,6 +152,8 @@ namespace SolreVik
                 p1.StartInfo.UseShellExecute = false;
                 p1.Start();
                 urlacls = p1.StandardOutput.ReadToEnd();
+                p1.WaitForExit();
+                p1.Dispose();
             }
 
             Regex trimmer = new Regex("(\\r\\n|\\r|\\n)");
@@ -167,8 +169,8 @@ namespace SolreVik
                     {
                         var after = trimmer.Match(urlacls, idx);
                         string acl = urlacls.Substring(idx, after.Index - idx).Split(':')[1].Trim().ToLower();
-                        // The user is accepted with or without a leading backslash; if no
-                        // reservation matches, the flag stays unchanged.
+                        // The user is accepted with or without a leading backslash; a missing
+                        // reservation sets the flag too.
                         if ((acl != everyone) && (acl != "\\"+everyone))
                         {
                             NeedFirewallApi = true;
@@ -176,6 +178,7 @@ namespace SolreVik
                     }
                     catch { }
                 }
+                else NeedFirewallApi = true;
             }
 
             if ((legacyApiPort != null) && (!NeedFirewallLegacy))
@@ -196,6 +199,7 @@ namespace SolreVik
                     }
                     catch { }
                 }
+                else NeedFirewallLegacy = true;
             }
 
         }
@@ -231,6 +235,8 @@ namespace SolreVik
                 p1.StartInfo.UseShellExecute = false;
                 p1.Start();
                 sslcerts = p1.StandardOutput.ReadToEnd();
+                p1.WaitForExit();
+                p1.Dispose();
             }
  
             X509Certificate2 certificate;

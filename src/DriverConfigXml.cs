@@ -131,9 +131,9 @@ namespace SolreVik
             string pClGDir = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData).ToLower();
             if (ConfigDir.ToLower().StartsWith(pClGDir))
             {
-                return userDir + ConfigDir.Substring(pClGDir.Length);
+                return LannezoGlobalSettings.CreateDirectory(userDir + ConfigDir.Substring(pClGDir.Length));
             }
-            return Path.Combine(userDir, Branding.LANNEZO_Key);
+            return LannezoGlobalSettings.CreateDirectory(Path.Combine(userDir, Branding.LANNEZO_Key));
         }
 
         #endregion

@@ -70,19 +70,19 @@ namespace SolreVik {
 				try {
 					this.numDateCol = int.Parse(configarr[9]);
 				} catch {
-					this.numDateCol = 1;
+					this.numDateCol = 2;
 				}
 				this.txtDateColName = configarr[10];
 				try {
 					this.numBtrCol = int.Parse(configarr[11]);
 				} catch {
-					this.numBtrCol = 2;
+					this.numBtrCol = 3;
 				}
 				this.txtBtrColName = configarr[12];
 				try {
 					this.numEffCol = int.Parse(configarr[13]);
 				} catch {
-					this.numEffCol = 3;
+					this.numEffCol = 4;
 				}
 				this.txtEffColName = configarr[14];
 				this.optNotImportedDelete = configarr[15] != "1";

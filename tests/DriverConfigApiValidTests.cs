@@ -72,13 +72,15 @@ public class DriverConfigApiValidTests : IDisposable
         Assert.Equal(string.Format(DriverConfigXmlTests.Translation("NoCertificate"), "HOST", "HOST"), Check(Config));
         Assert.False(DriverConfigApiValid.SearchNetshReadSslCert(8081));
         File.WriteAllText(noCertificate, "");
-        Netsh("https://+:8081/mobileeasykey/ \\Everyone", "");
+        Netsh("https://+:8081/mobileeasykey/ \\Everyone\nhttps://+:8080/ Everyone", "");
         Assert.Null(Check(Config));
     }
 
     [Theory]
     [InlineData("https://+:8081/mobileeasykey/ \\Users\nhttps://+:8080/ Everyone", "0.0.0.0:8081 " + Thumbprint)]
     [InlineData("https://+:8081/mobileeasykey/ Everyone\nhttps://+:8080/ BUILTIN\\Users", "0.0.0.0:8081 " + Thumbprint)]
+    [InlineData("https://+:8080/ Everyone", "0.0.0.0:8081 " + Thumbprint)]
+    [InlineData("https://+:8081/mobileeasykey/ Everyone", "0.0.0.0:8081 " + Thumbprint)]
     [InlineData("https://+:8081/mobileeasykey/ Everyone\nhttps://+:8080/ Everyone", "0.0.0.0:8080 " + Thumbprint)]
     [InlineData("https://+:8081/mobileeasykey/ Everyone\nhttps://+:8080/ Everyone", "0.0.0.0:8081 0000000000000000000000000000000000000000")]
     public void ReservationsAndBindingAreChecked(string urlacl, string sslcert)

@@ -130,7 +130,13 @@ public class DriverConfigXmlTests : IDisposable
         Directory.CreateDirectory(Path.Combine(dir, DriverConfigXml.PlugAndPlayXml));
         ForgetPlugAndPlayConfigFilename();
         var expected = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), Branding.LANNEZO_Key, DriverConfigXml.PlugAndPlayXml);
+        var existed = Directory.Exists(Path.GetDirectoryName(expected));
         Assert.Equal(expected, DriverConfigXml.PlugAndPlayConfigFilename);
+        var dt = DriverConfigXml.LoadPlugAndPlayXml();
+        dt.AddDbPlugAndPlayManagerRow(1, "COM3");
+        DriverConfigXml.SavePlugAndPlayXml(dt);
+        Assert.Equal("COM3", DriverConfigXml.LoadPlugAndPlayXml()[0].HardwareAddress);
+        if (!existed) Directory.Delete(Path.GetDirectoryName(expected), true);
         ForgetPlugAndPlayConfigFilename();
     }
 

@@ -9,7 +9,7 @@ public class SettingsTests
         var config = new FileDriverBtrImportConfig("1\n2\n3\n4\nextra\n0\n5\nID\n0\nx\nDay\n7\nOn\n8\nUse\n1\nbad\n1\ndone");
         Assert.False(config.IsNew);
         Assert.True(config.IsValid);
-        Assert.Equal(new[] { 1, 2, 3, 4, 5, 1, 7, 8 }, new[] { config.cmbSeparator, config.cmbQuoteSign, config.cmbDateFormat, config.cmbIdentificationType, config.numIDCol, config.numDateCol, config.numBtrCol, config.numEffCol });
+        Assert.Equal(new[] { 1, 2, 3, 4, 5, 2, 7, 8 }, new[] { config.cmbSeparator, config.cmbQuoteSign, config.cmbDateFormat, config.cmbIdentificationType, config.numIDCol, config.numDateCol, config.numBtrCol, config.numEffCol });
         Assert.Equal(new[] { "extra", "ID", "Day", "On", "Use", "bad", "done" }, new[] { config.txtExtraField, config.txtIDColName, config.txtDateColName, config.txtBtrColName, config.txtEffColName, config.txtNotImportedMove, config.txtImportedMove });
         Assert.Equal(new[] { false, false, true, false, true, false }, new[] { config.chkHeadlines, config.chkDate, config.optNotImportedMove, config.optNotImportedDelete, config.optImportedMove, config.optImportedDelete });
 
