@@ -117,6 +117,11 @@ public class DriverConfigXmlTests : IDisposable
         Assert.Equal(Path.Combine(dir, DriverConfigXml.PlugAndPlayXml), filename);
         Assert.True(File.Exists(filename));
 
+        PlugAndPlayRoundTrips();
+    }
+
+    private static void PlugAndPlayRoundTrips()
+    {
         var dt = DriverConfigXml.LoadPlugAndPlayXml();
         dt.AddDbPlugAndPlayManagerRow(1, "COM3");
         DriverConfigXml.SavePlugAndPlayXml(dt);
@@ -129,15 +134,19 @@ public class DriverConfigXmlTests : IDisposable
         // A folder in the file's place can't be written: access is denied, even to root.
         Directory.CreateDirectory(Path.Combine(dir, DriverConfigXml.PlugAndPlayXml));
         ForgetPlugAndPlayConfigFilename();
-        var expected = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), Branding.LANNEZO_Key, DriverConfigXml.PlugAndPlayXml);
-        var existed = Directory.Exists(Path.GetDirectoryName(expected));
-        Assert.Equal(expected, DriverConfigXml.PlugAndPlayConfigFilename);
-        var dt = DriverConfigXml.LoadPlugAndPlayXml();
-        dt.AddDbPlugAndPlayManagerRow(1, "COM3");
-        DriverConfigXml.SavePlugAndPlayXml(dt);
-        Assert.Equal("COM3", DriverConfigXml.LoadPlugAndPlayXml()[0].HardwareAddress);
-        if (!existed) Directory.Delete(Path.GetDirectoryName(expected), true);
-        ForgetPlugAndPlayConfigFilename();
+        // Mono's user folder follows XDG_CONFIG_HOME: the fallback lands in the test's own, empty folder.
+        var home = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", dir);
+        try
+        {
+            Assert.Equal(Path.Combine(dir, Branding.LANNEZO_Key, DriverConfigXml.PlugAndPlayXml), DriverConfigXml.PlugAndPlayConfigFilename);
+            PlugAndPlayRoundTrips();
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", home);
+            ForgetPlugAndPlayConfigFilename();
+        }
     }
 
     internal static string Translation(string name)
