@@ -128,10 +128,10 @@ namespace SolreVik
         static string GetUserPlugAndPlayConfigDir()
         {
             string userDir = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
-            string pClGDir = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData).ToLower();
-            if (ConfigDir.ToLower().StartsWith(pClGDir))
+            string commonAppDataDir = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData).ToLower();
+            if (ConfigDir.ToLower().StartsWith(commonAppDataDir))
             {
-                return LannezoGlobalSettings.CreateDirectory(userDir + ConfigDir.Substring(pClGDir.Length));
+                return LannezoGlobalSettings.CreateDirectory(userDir + ConfigDir.Substring(commonAppDataDir.Length));
             }
             return LannezoGlobalSettings.CreateDirectory(Path.Combine(userDir, Branding.LANNEZO_Key));
         }
