@@ -20,8 +20,8 @@ namespace SolreVik
         {
             // Resetting both timestamps makes the next check rerun netsh instead of reusing output
             // cached within the last 5 seconds.
-            lastUrlaclCeck = new DateTime(0);
-            lastSslcertCeck = new DateTime(0);
+            lastUrlaclCheck = new DateTime(0);
+            lastSslcertCheck = new DateTime(0);
         }
 
         public static string IsApiFirewallOk(DataSetDriverConfig.DbOrderManagerRow row)
@@ -35,8 +35,8 @@ namespace SolreVik
             int SslPort = 8100;
             int legacyApiPort = 8080;
             int legacyApiSupport = 1;
-            int legacySllPort = 8081;
-            string SSLCerificateName = "";
+            int legacySslPort = 8081;
+            string SSLCertificateName = "";
             int nextLegacyPort = 0;
             int nextPort = 0;
 
@@ -45,8 +45,8 @@ namespace SolreVik
             if (!int.TryParse(portstr[0], out ApiPort)) ApiPort = 5100;
             if ((portstr.Length > 1) && !int.TryParse(portstr[1], out legacyApiPort)) legacyApiPort = 8080;
             if ((portstr.Length > 2) && !int.TryParse(portstr[2], out legacyApiSupport)) legacyApiSupport = 1;
-            if ((portstr.Length > 3) && !int.TryParse(portstr[3], out legacySllPort)) legacySllPort = 8081;
-            if (portstr.Length > 4) SSLCerificateName = portstr[4];
+            if ((portstr.Length > 3) && !int.TryParse(portstr[3], out legacySslPort)) legacySslPort = 8081;
+            if (portstr.Length > 4) SSLCertificateName = portstr[4];
             if ((portstr.Length > 5) && !int.TryParse(portstr[5], out nextLegacyPort)) nextLegacyPort = 0;
             if ((portstr.Length > 6) && !int.TryParse(portstr[6], out nextPort)) nextPort = 0;
             if ((portstr.Length > 10) && !int.TryParse(portstr[10], out SslPort)) SslPort = 8100;
@@ -57,12 +57,12 @@ namespace SolreVik
             // The legacy port only has to be distinct when legacy support is 1.
             if (legacyApiSupport == 1)
             {
-                if ((legacyApiPort == legacySllPort) || (legacyApiPort == SslPort) || (legacyApiPort == ApiPort))
+                if ((legacyApiPort == legacySslPort) || (legacyApiPort == SslPort) || (legacyApiPort == ApiPort))
                 {
                     return SolreVikCommonTranslation.DuplicatePorts;
                 }
             }
-            if ((legacySllPort == SslPort) || (legacySllPort == ApiPort))
+            if ((legacySslPort == SslPort) || (legacySslPort == ApiPort))
             {
                 return SolreVikCommonTranslation.DuplicatePorts;
             }
@@ -78,20 +78,20 @@ namespace SolreVik
                 {
                     // The name comparison ignores case; field 11, when not blank, replaces the
                     // local machine name.
-                    if (machinename.ToUpper() != SSLCerificateName.ToUpper())
+                    if (machinename.ToUpper() != SSLCertificateName.ToUpper())
                     {
-                        return string.Format(SolreVikCommonTranslation.CertificateNameError, SSLCerificateName, machinename);
+                        return string.Format(SolreVikCommonTranslation.CertificateNameError, SSLCertificateName, machinename);
                     }
                 }
                 else
                 {
-                    return string.Format(SolreVikCommonTranslation.NoCertificate, SSLCerificateName, machinename);
+                    return string.Format(SolreVikCommonTranslation.NoCertificate, SSLCertificateName, machinename);
                 }
             }
 
             // Field 6 must equal the legacy SSL port (field 3), or the port is reported as
             // changed.
-            if (nextPort != legacySllPort)
+            if (nextPort != legacySslPort)
             {
                 return SolreVikCommonTranslation.APIPortChanged;
             }
@@ -105,17 +105,17 @@ namespace SolreVik
             bool NeedFirewallLegacy = false;
             // The reservation is checked on the legacy SSL port, not ApiPort; null skips the
             // legacy port check.
-            SearchNetshReadUrlacl(legacySllPort, ref NeedFirewallApi, (legacyApiSupport == 1) ? legacyApiPort : (int?)null, ref NeedFirewallLegacy);
+            SearchNetshReadUrlacl(legacySslPort, ref NeedFirewallApi, (legacyApiSupport == 1) ? legacyApiPort : (int?)null, ref NeedFirewallLegacy);
             if (NeedFirewallApi || NeedFirewallLegacy)
             {
                 return SolreVikCommonTranslation.FirewallConfigNeeded;
             }
 
-            if (!SearchNetshReadSslCert(legacySllPort)) return SolreVikCommonTranslation.FirewallConfigNeeded;
+            if (!SearchNetshReadSslCert(legacySslPort)) return SolreVikCommonTranslation.FirewallConfigNeeded;
             return null;
         }
 
-        private static DateTime lastUrlaclCeck = new DateTime(0);
+        private static DateTime lastUrlaclCheck = new DateTime(0);
         private static string urlacls = "";
 
         /// <summary>
@@ -140,9 +140,9 @@ namespace SolreVik
         {
 
             // The netsh output is shared and refreshed at most every 5 seconds.
-            if (lastUrlaclCeck.AddSeconds(5) < DateTime.Now)
+            if (lastUrlaclCheck.AddSeconds(5) < DateTime.Now)
             {
-                lastUrlaclCeck = DateTime.Now;
+                lastUrlaclCheck = DateTime.Now;
                 Process p1 = new Process();
                 p1.StartInfo.FileName = "netsh.exe";
                 p1.StartInfo.WindowStyle = ProcessWindowStyle.Minimized;
@@ -206,7 +206,7 @@ namespace SolreVik
 
 
 
-        private static DateTime lastSslcertCeck = new DateTime(0);
+        private static DateTime lastSslcertCheck = new DateTime(0);
         private static string sslcerts = "";
 
         public static bool SearchNetshReadSslCert(int apiPort)
@@ -223,9 +223,9 @@ namespace SolreVik
                 return false;
             }
             
-            if (lastSslcertCeck.AddSeconds(5) < DateTime.Now)
+            if (lastSslcertCheck.AddSeconds(5) < DateTime.Now)
             {
-                lastSslcertCeck = DateTime.Now;
+                lastSslcertCheck = DateTime.Now;
                 Process p1 = new Process();
                 p1.StartInfo.FileName = "netsh.exe";
                 p1.StartInfo.WindowStyle = ProcessWindowStyle.Minimized;
