@@ -92,27 +92,27 @@ namespace SolreVik {
 				this.optImportedMove = configarr[17] == "1";
 				this.txtImportedMove = configarr[18];
 
-				if (String.IsNullOrWhiteSpace(this.txtIDColName)) { // Reselize Default
+				if (String.IsNullOrWhiteSpace(this.txtIDColName)) { // Restore the default
 					this.txtIDColName = "Modulname";
 					this.IsNew = true;
 				}
-				if (String.IsNullOrWhiteSpace(this.txtDateColName)) { // Reselize Default
+				if (String.IsNullOrWhiteSpace(this.txtDateColName)) { // Restore the default
 					this.txtDateColName = "Datum";
 					this.IsNew = true;
 				}
-				if (String.IsNullOrWhiteSpace(this.txtBtrColName)) { // Reselize Default
+				if (String.IsNullOrWhiteSpace(this.txtBtrColName)) { // Restore the default
 					this.txtBtrColName = "Einschaltstunden";
 					this.IsNew = true;
 				}
-				if (String.IsNullOrWhiteSpace(this.txtEffColName)) { // Reselize Default
+				if (String.IsNullOrWhiteSpace(this.txtEffColName)) { // Restore the default
 					this.txtEffColName = "Nutzungsstunden";
 					this.IsNew = true;
 				}
-				if (String.IsNullOrWhiteSpace(this.txtNotImportedMove)) { // Reselize Default
+				if (String.IsNullOrWhiteSpace(this.txtNotImportedMove)) { // Restore the default
 					this.txtNotImportedMove = "Fehler";
 					this.IsNew = true;
 				}
-				if (String.IsNullOrWhiteSpace(this.txtImportedMove)) { // Reselize Default
+				if (String.IsNullOrWhiteSpace(this.txtImportedMove)) { // Restore the default
 					this.txtImportedMove = "Importiert";
 					this.IsNew = true;
 				}
