@@ -554,9 +554,9 @@ namespace SolreVik
                 case ForwardConnectionTypes.ActiveSync:
                     using (var dt = TryLoadActiveSyncDirsXml())
                     {
-                        foreach (System.Data.DataRow dr in dt.Rows)
+                        foreach (DataSetDriverConfig.DbActiveSyncDirsRow dr in dt.Rows)
                         {
-                            if (!Directory.Exists(((DataSetDriverConfig.DbActiveSyncDirsRow)dr).ActiveSyncDir))
+                            if (!Directory.Exists(dr.ActiveSyncDir))
                             {
                                 return false;
                             }
