@@ -9,6 +9,8 @@ public class DriverConfigApiValidTests : IDisposable
     private const string Thumbprint = "0E9C67963460D520C93DDCA3B0849135FDC36395";
     // API port 5100, legacy port 8080 (supported), legacy SSL port 8081, certificate HOST, next ports 8080 and 8081, machine HOST.
     private const string Config = "5100,8080,1,8081,HOST,8080,8081,,,,,HOST";
+    // The reservations that Config asks for: the API on the legacy SSL port, and the legacy port.
+    private const string Reservations = "https://+:8081/mobileeasykey/ \\Everyone\nhttps://+:8080/ Everyone";
 
     private readonly string state = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
     private readonly string certificate = Path.Combine(DriverConfigXml.ConfigDirApi, "MobileEasyKeyApi.cer");
@@ -20,7 +22,7 @@ public class DriverConfigApiValidTests : IDisposable
         DriverConfigXml.ConfigDir = state;
         Environment.SetEnvironmentVariable("NETSH_STATE", state);
         File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "MobileEasyKeyApi.cer"), certificate, true);
-        Netsh("https://+:8081/mobileeasykey/ \\Everyone\nhttps://+:8080/ Everyone", "0.0.0.0:8081 " + Thumbprint.ToLower());
+        Netsh(Reservations, "0.0.0.0:8081 " + Thumbprint.ToLower());
     }
 
     public void Dispose()
@@ -72,7 +74,7 @@ public class DriverConfigApiValidTests : IDisposable
         Assert.Equal(string.Format(DriverConfigXmlTests.Translation("NoCertificate"), "HOST", "HOST"), Check(Config));
         Assert.False(DriverConfigApiValid.SearchNetshReadSslCert(8081));
         File.WriteAllText(noCertificate, "");
-        Netsh("https://+:8081/mobileeasykey/ \\Everyone\nhttps://+:8080/ Everyone", "");
+        Netsh(Reservations, "");
         Assert.Null(Check(Config));
     }
 
